@@ -259,7 +259,7 @@ namespace TorlaTra
 
             iRepeatCount = m_dtBack.Rows.Count;
 
-            sPath = AppDomain.CurrentDomain.BaseDirectory + "\\CSA\\";
+            sPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CSA");
 
             dt = GVar.Db.GetDataTable(SelectBankLog(-1, "-1", "", "", "", "", true, true, true), true, true);
             for (int r = 0; r < m_dtBack.Rows.Count; r++)
@@ -275,8 +275,8 @@ namespace TorlaTra
                 sXml_Front = CreateSendXML(dr);
                 sXml_Succ = CreateSendXML(dr, true);
 
-                string sSendFile = sPath + "\\Junmun.txt";
-                string sResultFile = sPath + "\\result.txt";
+                string sSendFile = Path.Combine(sPath, "Junmun.txt");
+                string sResultFile = Path.Combine(sPath, "result.txt");
 
                 // 신호파일이 있으면 지워줌
                 if (System.IO.File.Exists(sSendFile))
@@ -308,7 +308,7 @@ namespace TorlaTra
                     return;
                 }
 
-                string CsaFile = sPath + "\\" + "csa.exe";
+                string CsaFile = Path.Combine(sPath, "csa.exe");
                 if (!(System.IO.File.Exists(CsaFile)))
                 {
                     System.Console.WriteLine(System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " 은행계좌 접수오류 csa.exe 파일 없음");
@@ -406,7 +406,7 @@ namespace TorlaTra
                 XmlNodeList nodeWhere;
                 XmlNodeList nodeCode = null;
 
-                string resultVer2 = sPath + "\\result_back.txt";
+                string resultVer2 = Path.Combine(sPath, "result_back.txt");
                 if (!System.IO.File.Exists(resultVer2))
                 {
                     System.IO.File.Copy(sResultFile, resultVer2);
@@ -1211,7 +1211,7 @@ namespace TorlaTra
             strResult = "";
             strResult = strResult + "<sCode>102</sCode>";
             strResult = strResult + "<sName>내역조회</sName>";
-            strResult = strResult + "<bCode>" + Program.ConvertToInt(changeBankCode(dr["bkname"].ToString())).ToString().Replace("88", "26") + "</bCode>";
+            strResult = strResult + "<bCode>" + ConvertToInt(changeBankCode(dr["bkname"].ToString())).ToString().Replace("88", "26") + "</bCode>";
             strResult = strResult + "<bType>B</bType>";
             strResult = strResult + "<bName>" + dr["bkname"] + "</bName>";
             strResult = strResult + "<Idx>01</Idx>";

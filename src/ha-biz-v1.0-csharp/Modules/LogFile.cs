@@ -12,14 +12,14 @@ namespace TorlaTra
 		{
 			System.Reflection.Assembly executingAssembly = System.Reflection.Assembly.GetExecutingAssembly();
 
-			if (!System.IO.Directory.Exists(System.IO.Path.GetDirectoryName(executingAssembly.Location) + @"\LOGS"))
+			if (!System.IO.Directory.Exists(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(executingAssembly.Location), "LOGS")))
 			{
-				System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(executingAssembly.Location) + @"\LOGS");
+				System.IO.Directory.CreateDirectory(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(executingAssembly.Location), "LOGS"));
 			}
 
-			filepath = System.IO.Path.GetDirectoryName(executingAssembly.Location) + @"\LOGS\" + executingAssembly.GetName().Name + DateTime.Now.ToString("_yyyyMMdd") + ".log";
-			exceptionfilepath = System.IO.Path.GetDirectoryName(executingAssembly.Location) + @"\LOGS\" + executingAssembly.GetName().Name + @"_Exception.log";
-			succpath = System.IO.Path.GetDirectoryName(executingAssembly.Location) + @"\LOGS\" + executingAssembly.GetName().Name + DateTime.Now.ToString("_yyyyMMdd") + @"_Succ.log";
+			filepath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(executingAssembly.Location), "LOGS", executingAssembly.GetName().Name + DateTime.Now.ToString("_yyyyMMdd") + ".log");
+			exceptionfilepath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(executingAssembly.Location), "LOGS", executingAssembly.GetName().Name + @"_Exception.log");
+			succpath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(executingAssembly.Location), "LOGS", executingAssembly.GetName().Name + DateTime.Now.ToString("_yyyyMMdd") + @"_Succ.log");
 
 		}
 
