@@ -21,7 +21,7 @@ namespace TorlaTra.Tests
         }
 
         [Fact]
-        public void PostedFormComesBackWhole()
+        public async Task PostedFormComesBackWhole()
         {
             string url = "http://localhost:" + FreePort() + "/echo/";
             using (HttpListener listener = new HttpListener())
@@ -40,7 +40,7 @@ namespace TorlaTra.Tests
                 string result = NetUtil.GetWebPostResult(url, "id=사용자&pw=1", Encoding.UTF8, Encoding.UTF8);
 
                 Assert.Equal("POST application/x-www-form-urlencoded id=사용자&pw=1", result);
-                server.Wait();
+                await server;
             }
         }
 
