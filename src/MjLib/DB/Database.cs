@@ -125,7 +125,6 @@ namespace MjLib.DB
 
 		public void InsertAppendD(StringBuilder _sb, object _value)
 		{
-			if (_value is DateTime) _value = ((DateTime)_value).ToString("yyyy-MM-dd");
 			InsertAppendA(_sb, _value);
 		}
 
