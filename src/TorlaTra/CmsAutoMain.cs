@@ -269,6 +269,7 @@ namespace TorlaTra
 
                 //마지막 조회일 가져오기
                 edate = GVar.Db.GetMaxData("bankbook", "edate", "code = " + dr["code"], false);
+                lastdate = string.Empty;
 
                 string sXml_Front = string.Empty;
                 string sXml_Succ = string.Empty;
@@ -340,6 +341,7 @@ namespace TorlaTra
                 string[] arrResult = new string[6];
                 string text = string.Empty;
                 string result_text = string.Empty;
+                bool bCsaError = false;
 
                 using (StreamReader reader = new StreamReader(sResultFile, System.Text.Encoding.Default))
                 {
@@ -378,16 +380,19 @@ namespace TorlaTra
                             {
                                 SetBankBookAutoYn(dr, arrResult[2].ToString());
                             }
-                            return;
+                            bCsaError = true;
+                            break;
                         }
                     }
                 }
+
+                if (bCsaError) continue;
 
                 string[] ss = System.Text.RegularExpressions.Regex.Split(result_text, "<TABLE>");
                 if (ss.Length < 2)
                 {
                     System.Console.WriteLine(System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " 계좌 조회결과가 형식에 맞지 않습니다.");
-                    return;
+                    continue;
                 }
 
                 result_text = "<TABLE>" + ss[1];
@@ -492,7 +497,7 @@ namespace TorlaTra
 
                         if (lastdate != "")
                         {
-                            string lastdate2 = string.Empty;
+                            string lastdate2 = lastdate;
                             bool bUpdateEdate = true;
 
                             if (!lastdate.Contains("-"))
@@ -664,7 +669,7 @@ namespace TorlaTra
                 {
                     foreach (DataRow drChk in dt.Rows)
                     {
-                        if (drChk["cms_acntnumber"].ToString().Equals(dr["cmscode"].ToString()))
+                        if (drChk["cms_acntnumber"].ToString().Equals(dr["cmscode"].ToString().Replace("-", "")))
                         {
                             dr["ccode"] = drChk["ccode"];
                             dr["compname"] = drChk["compname"];

@@ -2,7 +2,7 @@
 // It reads the request Junmun.txt from its own folder (aNumber, sStartDate, sEndDate), takes that
 // account's transactions between those dates from ledger.txt beside it, and writes result.txt.
 // ledger.txt: one transaction a line, tab-separated:
-//   account number, date yyyyMMdd, order, depositor name, deposit, withdrawal, note, branch, CMS code
+//   account number, date yyyyMMdd (or yyyy-MM-dd, passed on as it is), order, depositor name, deposit, withdrawal, note, branch, CMS code
 // An account that the ledger doesn't hold gets the error answer: 0, -1200, a message.
 using System;
 using System.IO;
@@ -35,7 +35,7 @@ namespace Csa
                 string[] f = line.Split('\t');
                 if (f.Length < 9 || f[0].Replace("-", "") != number) continue;
                 known = true;
-                if (string.CompareOrdinal(f[1], start) < 0 || string.CompareOrdinal(f[1], end) > 0) continue;
+                if (string.CompareOrdinal(f[1].Replace("-", ""), start) < 0 || string.CompareOrdinal(f[1].Replace("-", ""), end) > 0) continue;
 
                 table.Append("<DATA>");
                 string[] tags = { "Gubun", "Save", "Pay", "Order", "Date", "Item", "Where", "Addition2" };

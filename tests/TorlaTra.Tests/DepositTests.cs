@@ -7,11 +7,13 @@ namespace TorlaTra.Tests
     /// <summary>
     /// One run of the loop over three passes: CMS code mode; depositor name mode;
     /// name mode again after a customer that matches the failed deposit was added.
+    /// In each pass the unknown account 가계좌 comes first; 나라계좌's bank gives its dates with dashes.
     /// </summary>
     public sealed class DepositRun : IDisposable
     {
         public static readonly string Today = DateTime.Today.ToString("yyyyMMdd");
         public static readonly string Yesterday = DateTime.Today.AddDays(-1).ToString("yyyyMMdd");
+        public static readonly string TodayDashed = DateTime.Today.ToString("yyyy-MM-dd");
         public readonly ProgramRun Run;
         public readonly int ExitCode;
 
@@ -20,10 +22,12 @@ namespace TorlaTra.Tests
             Run = new ProgramRun(@"
 INSERT INTO options VALUES ('실시간CMS강제종료', '0'), ('실시간CMS_일자조정', '1'), ('실시간CMS_입급자명기준', '0'), ('포인트관리', '2973');
 INSERT INTO office (compname) VALUES ('본사');
-INSERT INTO bankbook (code, ocode, name, bkname, number, pwd, idnum) VALUES
- (1, 1, '가계좌', '기업은행', '123-456-789', ENCODE('1234', 'YOUR_DECODE_KEY'), ENCODE('8001011234567', 'YOUR_DECODE_KEY')),
- (2, 1, '나계좌', '기업은행', '999-000-111', NULL, NULL),
- (3, 1, '다계좌', '국민은행', '555-66-777', ENCODE('5678', 'YOUR_DECODE_KEY'), NULL);
+INSERT INTO bankbook (code, ocode, name, bkname, number, pwd, idnum, edate) VALUES
+ (1, 1, '나계좌', '기업은행', '123-456-789', ENCODE('1234', 'YOUR_DECODE_KEY'), ENCODE('8001011234567', 'YOUR_DECODE_KEY'), NULL),
+ (2, 1, '가계좌', '기업은행', '999-000-111', NULL, NULL, NULL),
+ (3, 1, '다계좌', '국민은행', '555-66-777', ENCODE('5678', 'YOUR_DECODE_KEY'), NULL, NULL),
+ (4, 1, '나라계좌', '신한은행', '777-88-999', NULL, NULL, '" + Yesterday + @"'),
+ (5, 1, '나나계좌', '기업은행', '222-333-444', NULL, NULL, NULL);
 INSERT INTO customer (code, compname, bigo, cms_acntnumber, curn_baln_sale, pointindex, pointcash) VALUES
  (1, '한빛상사', '', '111-222-33', 300000, 1, 1),
  (2, '대한상회', '', '44455566', 50000, 0, 1),
@@ -35,7 +39,9 @@ INSERT INTO customer (code, compname, bigo, cms_acntnumber, curn_baln_sale, poin
             File.WriteAllLines(Path.Combine(Run.Dir, "CSA", "ledger.txt"), new[]
             {
                 "123-456-789\t" + Yesterday + "\t1\t한빛상사\t100000\t0\t입금\t역삼\t11122233",
-                "123456789\t" + Today + "\t1\t대한상회\t50,000\t0\t입금\t강남\t44455566",
+                "123456789\t" + Today + "\t1\t(주)대한\t50,000\t0\t입금\t강남\t444-555-66",
+                "222-333-444\t20200101\t1\t옛거래\t1000\t0\t입금\t\t",
+                "777-88-999\t" + TodayDashed + "\t1\t출금\t0\t5000\t출금\t\t",
                 "555-66-777\t" + Today + "\t1\t가나상사\t50000\t0\t입금\t\t",
                 "555-66-777\t" + Today + "\t2\t김철수\t20000\t0\t입금\t\t",
                 "555-66-777\t" + Today + "\t3\t이영희\t70000\t0\t입금\t역삼지점\t",
@@ -76,10 +82,12 @@ INSERT INTO customer (code, compname, bigo, cms_acntnumber, curn_baln_sale, poin
         [Fact]
         public void BankInquiryKeepsNewTransactionsAndMovesEdate()
         {
-            Assert.Equal("7", m_run.Scalar("SELECT COUNT(*) FROM bank_log"));
+            Assert.Equal("8", m_run.Scalar("SELECT COUNT(*) FROM bank_log"));
             Assert.Equal("2", m_run.Scalar("SELECT COUNT(*) FROM bank_log WHERE number = '123-456-789'"));
-            Assert.Equal("50000/0/강남", m_run.Scalar("SELECT CONCAT(save, '/', pay, '/', position) FROM bank_log WHERE gubun = '대한상회'"));
+            Assert.Equal("50000/0/강남", m_run.Scalar("SELECT CONCAT(save, '/', pay, '/', position) FROM bank_log WHERE gubun = '(주)대한'"));
             Assert.Equal(DepositRun.Today, m_run.Scalar("SELECT edate FROM bankbook WHERE code = 1"));
+            Assert.Equal(DepositRun.TodayDashed, m_run.Scalar("SELECT edate FROM bankbook WHERE code = 4"));
+            Assert.Equal("", m_run.Scalar("SELECT edate FROM bankbook WHERE code = 5"));
 
             // the last request (다계좌) with its bank code, decoded password and date range; its copy masked
             string request = File.ReadAllText(Path.Combine(m_run.Dir, "CSA", "Junmun.txt"));

@@ -20,7 +20,7 @@ namespace J3Main.Modules
             #region Special Url
             switch (url) {
                 // login
-                case "http://was.vendor.example/login/cs_login_v2.php": url_sub = "http://was2.vendor.example/login/cs_login_v2.php"; allow_retry = true; break;
+                case "https://was.vendor.example/login/cs_login_v2.php": url_sub = "https://was2.vendor.example/login/cs_login_v2.php"; allow_retry = true; break;
                 // svc_stat
                 case "http://was.vendor.example/api/get_svc_state.php": url_sub = "http://was2.vendor.example/api/get_svc_state.php"; allow_retry = true; break;
                 // bug_version
