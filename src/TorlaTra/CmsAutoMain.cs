@@ -269,7 +269,6 @@ namespace TorlaTra
 
                 //마지막 조회일 가져오기
                 edate = GVar.Db.GetMaxData("bankbook", "edate", "code = " + dr["code"], false);
-                lastdate = string.Empty;
 
                 string sXml_Front = string.Empty;
                 string sXml_Succ = string.Empty;

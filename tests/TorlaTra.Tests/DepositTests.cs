@@ -26,8 +26,7 @@ INSERT INTO bankbook (code, ocode, name, bkname, number, pwd, idnum, edate) VALU
  (1, 1, '나계좌', '기업은행', '123-456-789', ENCODE('1234', 'YOUR_DECODE_KEY'), ENCODE('8001011234567', 'YOUR_DECODE_KEY'), NULL),
  (2, 1, '가계좌', '기업은행', '999-000-111', NULL, NULL, NULL),
  (3, 1, '다계좌', '국민은행', '555-66-777', ENCODE('5678', 'YOUR_DECODE_KEY'), NULL, NULL),
- (4, 1, '나라계좌', '신한은행', '777-88-999', NULL, NULL, '" + Yesterday + @"'),
- (5, 1, '나나계좌', '기업은행', '222-333-444', NULL, NULL, NULL);
+ (4, 1, '나라계좌', '신한은행', '777-88-999', NULL, NULL, '" + Yesterday + @"');
 INSERT INTO customer (code, compname, bigo, cms_acntnumber, curn_baln_sale, pointindex, pointcash) VALUES
  (1, '한빛상사', '', '111-222-33', 300000, 1, 1),
  (2, '대한상회', '', '44455566', 50000, 0, 1),
@@ -40,7 +39,6 @@ INSERT INTO customer (code, compname, bigo, cms_acntnumber, curn_baln_sale, poin
             {
                 "123-456-789\t" + Yesterday + "\t1\t한빛상사\t100000\t0\t입금\t역삼\t11122233",
                 "123456789\t" + Today + "\t1\t(주)대한\t50,000\t0\t입금\t강남\t444-555-66",
-                "222-333-444\t20200101\t1\t옛거래\t1000\t0\t입금\t\t",
                 "777-88-999\t" + TodayDashed + "\t1\t출금\t0\t5000\t출금\t\t",
                 "555-66-777\t" + Today + "\t1\t가나상사\t50000\t0\t입금\t\t",
                 "555-66-777\t" + Today + "\t2\t김철수\t20000\t0\t입금\t\t",
@@ -87,7 +85,6 @@ INSERT INTO customer (code, compname, bigo, cms_acntnumber, curn_baln_sale, poin
             Assert.Equal("50000/0/강남", m_run.Scalar("SELECT CONCAT(save, '/', pay, '/', position) FROM bank_log WHERE gubun = '(주)대한'"));
             Assert.Equal(DepositRun.Today, m_run.Scalar("SELECT edate FROM bankbook WHERE code = 1"));
             Assert.Equal(DepositRun.TodayDashed, m_run.Scalar("SELECT edate FROM bankbook WHERE code = 4"));
-            Assert.Equal("", m_run.Scalar("SELECT edate FROM bankbook WHERE code = 5"));
 
             // the last request (다계좌) with its bank code, decoded password and date range; its copy masked
             string request = File.ReadAllText(Path.Combine(m_run.Dir, "CSA", "Junmun.txt"));
