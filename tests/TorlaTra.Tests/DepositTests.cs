@@ -7,7 +7,7 @@ namespace TorlaTra.Tests
     /// <summary>
     /// One run of the loop over three passes: CMS code mode; depositor name mode;
     /// name mode again after a customer that matches the failed deposit was added.
-    /// In each pass the unknown account 가계좌 comes first; 나라계좌's bank gives its dates with dashes.
+    /// In pass 1 the unknown account 가계좌 comes first; 나라계좌's bank gives its dates with dashes.
     /// </summary>
     public sealed class DepositRun : IDisposable
     {
