@@ -4,7 +4,6 @@ using System.Windows.Forms;
 using System.Data;
 using System.IO;
 using System.Xml;
-using System.Globalization;
 using System.Text.RegularExpressions;
 
 namespace TorlaTra
@@ -23,11 +22,6 @@ namespace TorlaTra
         public static void CmsAutoStart()
         {
             int i = 0;
-            DateTime dsTime1 = DateTime.ParseExact("20150101233000", "yyyyMMddHHmmss", CultureInfo.InvariantCulture);
-            DateTime dsTime2 = DateTime.ParseExact("20150101235959", "yyyyMMddHHmmss", CultureInfo.InvariantCulture);
-
-            DateTime dsTime3 = DateTime.ParseExact("20150101000000", "yyyyMMddHHmmss", CultureInfo.InvariantCulture);
-            DateTime dsTime4 = DateTime.ParseExact("20150101003000", "yyyyMMddHHmmss", CultureInfo.InvariantCulture);
 
             while (true)
             {
@@ -41,8 +35,6 @@ namespace TorlaTra
 
                 System.Threading.Thread.Sleep(1000);
 
-                DateTime time1 = DateTime.Now;
-                
                 // CMS 계좌 갱신 시간일 때
                 if (bret)
                 {
@@ -244,20 +236,11 @@ namespace TorlaTra
             DataTable dtSche = null;
 
             string sSql = string.Empty;
-            string sXml = string.Empty;
-            string result = string.Empty;
 
             string sPath = string.Empty;
-            string sSender = string.Empty;
-            string sArguments = string.Empty;
-            string sedate = string.Empty;
             string edate = string.Empty;
             string firstdate = string.Empty;
             string lastdate = string.Empty;
-
-            int iRepeatCount = 0;
-
-            iRepeatCount = m_dtBack.Rows.Count;
 
             sPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CSA");
 
@@ -377,7 +360,7 @@ namespace TorlaTra
                             // CSA 응답값이 -1200 일 땐, 자동연동 disable
                             if (arrResult[1] == "-1200")
                             {
-                                SetBankBookAutoYn(dr, arrResult[2].ToString());
+                                SetBankBookAutoYn(dr, arrResult[2]);
                             }
                             bCsaError = true;
                             break;
@@ -606,7 +589,6 @@ namespace TorlaTra
         static void BankbookCmsRecvSave_Main(DataTable _dataTable, int _iOcode)
         {
             string strSql = string.Empty;
-            string stransaction = string.Empty;
 
             int i;
             string totGubunnater = string.Empty;
@@ -690,7 +672,6 @@ namespace TorlaTra
 
             for (i = 0; i < _dataTable.Rows.Count; i++)
             {
-                string str = string.Empty;
                 DataRow row = _dataTable.Rows[i];
                 if (row["chk"].ToString() == "0" && row["cmscode"].ToString().Replace("-", "") != ""
                     && row["ccode"].ToString() != "-1" && Convert.ToDouble(row["save"]) != 0)
@@ -895,7 +876,6 @@ namespace TorlaTra
         static bool BankbookCmsRecvSave_Det(DataRow _dMainRow, int _iOcode)
         {
             string strSql = string.Empty;
-            string sCode = string.Empty;
             DataRow drRow = null;
             RecvPayTable tbl = new RecvPayTable(GVar.Db);
             DataTable dtEmpty = GetEmptyDataTable().Copy();
@@ -970,8 +950,6 @@ namespace TorlaTra
                 }
                 return false;
             }
-
-            sCode = drRow["code"].ToString();
 
             /* 입금 처리된 건 bank_log에 반영 changed chk*/
             strSql = "UPDATE bank_log SET chk = 1";
