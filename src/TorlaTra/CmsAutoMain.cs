@@ -14,10 +14,10 @@ namespace TorlaTra
         /// 관리할 사업장의 테이블
         /// </summary>
         private static DataTable m_dtOffice = null;
-        private static DataTable m_dtBack = null;
+        private static DataTable m_dtBankbook = null;
         private static bool m_bPointManage = false;
         private static int m_iBfDayNum = 1;
-        private static bool m_bOnlyGugunYn = false;
+        private static bool m_bOnlyGubunYn = false;
 
         public static void CmsAutoStart()
         {
@@ -144,7 +144,7 @@ namespace TorlaTra
             string strSql = string.Empty;
             DataTable dt = null;
 
-            m_bOnlyGugunYn = false;
+            m_bOnlyGubunYn = false;
             strSql = "SELECT optvalue FROM options AS a WHERE a.optname = '실시간CMS_입급자명기준'";
             dt = GVar.Db.GetDataTable(strSql, true, true);
 
@@ -158,9 +158,9 @@ namespace TorlaTra
             else if (dt.Rows[0]["optvalue"].ToString() != "" && IsValidateNumber(dt.Rows[0]["optvalue"].ToString()))
             {
                 if (dt.Rows[0]["optvalue"].ToString() == "1")
-                    m_bOnlyGugunYn = true;
+                    m_bOnlyGubunYn = true;
                 else
-                    m_bOnlyGugunYn = false;
+                    m_bOnlyGubunYn = false;
             }
 
             dt = null;
@@ -245,18 +245,18 @@ namespace TorlaTra
             sPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CSA");
 
             dt = GVar.Db.GetDataTable(SelectBankLog(-1, "-1", "", "", "", "", true, true, true), true, true);
-            for (int r = 0; r < m_dtBack.Rows.Count; r++)
+            for (int r = 0; r < m_dtBankbook.Rows.Count; r++)
             {
-                DataRow dr = m_dtBack.Rows[r];
+                DataRow dr = m_dtBankbook.Rows[r];
                 System.Console.WriteLine(System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " 계좌번호 : [" + dr["number"] + "] 계좌조회중...");
 
                 //마지막 조회일 가져오기
                 edate = GVar.Db.GetMaxData("bankbook", "edate", "code = " + dr["code"], false);
 
-                string sXml_Front = string.Empty;
-                string sXml_Succ = string.Empty;
-                sXml_Front = CreateSendXML(dr);
-                sXml_Succ = CreateSendXML(dr, true);
+                string sXml_Send = string.Empty;
+                string sXml_Backup = string.Empty;
+                sXml_Send = CreateSendXML(dr);
+                sXml_Backup = CreateSendXML(dr, true);
 
                 string sSendFile = Path.Combine(sPath, "Junmun.txt");
                 string sResultFile = Path.Combine(sPath, "result.txt");
@@ -272,7 +272,7 @@ namespace TorlaTra
                     }
                 }
 
-                System.IO.File.WriteAllText(sSendFile, sXml_Front, Encoding.Default);
+                System.IO.File.WriteAllText(sSendFile, sXml_Send, Encoding.Default);
 
                 // 신호파일이 있으면 지워줌
                 if (System.IO.File.Exists(sResultFile))
@@ -370,20 +370,20 @@ namespace TorlaTra
 
                 if (bCsaError) continue;
 
-                string[] ss = System.Text.RegularExpressions.Regex.Split(result_text, "<TABLE>");
-                if (ss.Length < 2)
+                string[] arrSplit = System.Text.RegularExpressions.Regex.Split(result_text, "<TABLE>");
+                if (arrSplit.Length < 2)
                 {
                     System.Console.WriteLine(System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " 계좌 조회결과가 형식에 맞지 않습니다.");
                     continue;
                 }
 
-                result_text = "<TABLE>" + ss[1];
+                result_text = "<TABLE>" + arrSplit[1];
                 result_text = ReplaceSpecialChar(result_text);
 
                 XmlDocument xmldoc = new XmlDocument();
                 xmldoc.XmlResolver = null;
                 xmldoc.LoadXml(result_text);
-                XmlNodeList nodeCount = xmldoc.GetElementsByTagName("TABLE");
+                XmlNodeList nodeTable = xmldoc.GetElementsByTagName("TABLE");
                 XmlNodeList nodeGubun;
                 XmlNodeList nodeSave;
                 XmlNodeList nodePay;
@@ -393,18 +393,18 @@ namespace TorlaTra
                 XmlNodeList nodeWhere;
                 XmlNodeList nodeCode = null;
 
-                string resultVer2 = Path.Combine(sPath, "result_back.txt");
-                if (!System.IO.File.Exists(resultVer2))
+                string sBackupFile = Path.Combine(sPath, "result_back.txt");
+                if (!System.IO.File.Exists(sBackupFile))
                 {
-                    System.IO.File.Copy(sResultFile, resultVer2);
+                    System.IO.File.Copy(sResultFile, sBackupFile);
                 }
                 else
                 {
                     string saveText = string.Empty;
-                    saveText = "\r\n\r\n" + "날짜: " + DateTime.Now.ToString("yy-MM-dd_hh:mm:ss") + "\r\n" + sXml_Succ +
-                        "\r\n" + ss[0] + result_text;
+                    saveText = "\r\n\r\n" + "날짜: " + DateTime.Now.ToString("yy-MM-dd_hh:mm:ss") + "\r\n" + sXml_Backup +
+                        "\r\n" + arrSplit[0] + result_text;
 
-                    System.IO.File.AppendAllText(resultVer2, saveText, System.Text.Encoding.Default);
+                    System.IO.File.AppendAllText(sBackupFile, saveText, System.Text.Encoding.Default);
                 }
 
                 nodeGubun = xmldoc.GetElementsByTagName("Gubun");
@@ -415,13 +415,13 @@ namespace TorlaTra
                 nodeItem = xmldoc.GetElementsByTagName("Item");
                 nodeWhere = xmldoc.GetElementsByTagName("Where");
 
-                if (m_bOnlyGugunYn == false)
+                if (m_bOnlyGubunYn == false)
                 {
                     if (dr["bkname"].ToString() == "기업은행" || dr["bkname"].ToString() == "기업")
                         nodeCode = xmldoc.GetElementsByTagName("Addition2");
                 }
 
-                if (nodeCount[0].InnerText != "")
+                if (nodeTable[0].InnerText != "")
                 {
                     if (nodeOrder.Count <= 0 ||
                         (nodeDate[0].InnerText.Trim() != "" && nodeDate[0].InnerText.Trim() != "0"))
@@ -439,7 +439,7 @@ namespace TorlaTra
                             row["position"] = nodeWhere[i].InnerText;
                             row["number"] = dr["number"];
 
-                            if (m_bOnlyGugunYn == false)
+                            if (m_bOnlyGubunYn == false)
                             {
                                 if (nodeCode != null && nodeCode.Count != 0)
                                     row["cmscode"] = nodeCode[i].InnerText;
@@ -495,8 +495,8 @@ namespace TorlaTra
 
                             if (edate != "")
                             {
-                                DateTime dtsNow = Convert.ToDateTime(edate);
-                                if (dtsNow.CompareTo(Convert.ToDateTime(lastdate2)) >= 0) //작거나 :-1 같으면 :0 크면 :1
+                                DateTime dtsEdate = Convert.ToDateTime(edate);
+                                if (dtsEdate.CompareTo(Convert.ToDateTime(lastdate2)) >= 0) //작거나 :-1 같으면 :0 크면 :1
                                 {
                                     bUpdateEdate = false;
                                 }
@@ -560,7 +560,7 @@ namespace TorlaTra
             sSql = string.Empty;
 
             // 기업은행에서만 addition2를 사용하므로 따로 체크를 안해줘도 된다
-                if (m_bOnlyGugunYn == false)
+                if (m_bOnlyGubunYn == false)
                 {
                     foreach (DataRow row in dt.Rows)
                     {
@@ -582,7 +582,7 @@ namespace TorlaTra
                 else
                 {
                     //신한 및 기업은행 외 
-                    BankbookGugunRecvSave_Main(dt, _iOcode);
+                    BankbookGubunRecvSave_Main(dt, _iOcode);
                 }
         }
 
@@ -591,7 +591,7 @@ namespace TorlaTra
             string strSql = string.Empty;
 
             int i;
-            string totGubunnater = string.Empty;
+            string sCmsCodes = string.Empty;
             int iFinalCounter = 0;
 
 
@@ -626,18 +626,18 @@ namespace TorlaTra
             //cms계좌번호를 쿼리 조건으로 묶기 위한 로직
             for (i = 0; i < _dataTable.Rows.Count; i++)
             {
-                if (totGubunnater != "")
-                    totGubunnater = totGubunnater + ",";
+                if (sCmsCodes != "")
+                    sCmsCodes = sCmsCodes + ",";
 
-                totGubunnater = totGubunnater + "'" + CnvSQLData(_dataTable.Rows[i]["cmscode"].ToString().Replace("-", "")) + "'";
+                sCmsCodes = sCmsCodes + "'" + CnvSQLData(_dataTable.Rows[i]["cmscode"].ToString().Replace("-", "")) + "'";
             }
 
-            if (totGubunnater == string.Empty)
+            if (sCmsCodes == string.Empty)
                 return;
 
             strSql = "SELECT code AS ccode, REPLACE(cms_acntnumber, '-', '') AS cms_acntnumber";
             strSql = strSql + ", compname, curn_baln_sale, pointindex, pointcash";
-            strSql = strSql + " FROM customer WHERE REPLACE(cms_acntnumber, '-', '') in (" + totGubunnater + ")";
+            strSql = strSql + " FROM customer WHERE REPLACE(cms_acntnumber, '-', '') in (" + sCmsCodes + ")";
             strSql = strSql + " GROUP BY code, REPLACE(cms_acntnumber, '-', '')";
             strSql = strSql + ", compname, curn_baln_sale, pointindex, pointcash";
 
@@ -684,7 +684,7 @@ namespace TorlaTra
             Console.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + iFinalCounter.ToString() + "건의 입금자료 처리");
         }
 
-        static void BankbookGugunRecvSave_Main(DataTable _dataTable, int _iOcode)
+        static void BankbookGubunRecvSave_Main(DataTable _dataTable, int _iOcode)
         {
             int i;
             string strSql = string.Empty;
@@ -757,7 +757,7 @@ namespace TorlaTra
         {
             string strSql = string.Empty;
 
-            string strNmae = CnvSQLData(_nRow["gubun"].ToString());
+            string strName = CnvSQLData(_nRow["gubun"].ToString());
             string strPos = CnvSQLData(_nRow["position"].ToString());
             bool bResult = false;
             string sLog = string.Empty;
@@ -768,10 +768,10 @@ namespace TorlaTra
             strSql = strSql + " a.code, a.compname, a.compalias, a.ceoname, a.bigo, a.curn_baln_sale";
             strSql = strSql + " FROM customer AS a";
             strSql = strSql + " WHERE";
-            strSql = strSql + " a.compname LIKE '%" + strNmae + "%'";
-            strSql = strSql + " OR a.compalias LIKE '%" + strNmae + "%'";
-            strSql = strSql + " OR a.ceoname LIKE '%" + strNmae + "%'";
-            strSql = strSql + " OR a.bigo LIKE '%" + strNmae + "%'";
+            strSql = strSql + " a.compname LIKE '%" + strName + "%'";
+            strSql = strSql + " OR a.compalias LIKE '%" + strName + "%'";
+            strSql = strSql + " OR a.ceoname LIKE '%" + strName + "%'";
+            strSql = strSql + " OR a.bigo LIKE '%" + strName + "%'";
             dt = GVar.Db.GetDataTable(strSql, true, true);
 
             if (dt != null)
@@ -779,7 +779,7 @@ namespace TorlaTra
                 if (dt.Rows.Count == 0)
                 {
                     bResult = false;
-                    sLog = "1단계 실패: 입금자명("+ strNmae + ")과 일치하는 거래처가 없습니다.";
+                    sLog = "1단계 실패: 입금자명("+ strName + ")과 일치하는 거래처가 없습니다.";
                 }
                 else if (dt.Rows.Count == 1)
                 {
@@ -797,13 +797,13 @@ namespace TorlaTra
                     DataRow[] foundRows;
                     foundRows = dt.Select(sel);
 
-                    if (foundRows.Length == 0) sLog = "2단계 실패: 입금자명("+ strNmae + ")으로 "+ dt.Rows.Count.ToString() + "건이 검색되었으나, 입금액(" + dSave.ToString() + ")과 일치하는 현미수를 가진 거래처가 없습니다.";
+                    if (foundRows.Length == 0) sLog = "2단계 실패: 입금자명("+ strName + ")으로 "+ dt.Rows.Count.ToString() + "건이 검색되었으나, 입금액(" + dSave.ToString() + ")과 일치하는 현미수를 가진 거래처가 없습니다.";
                     else if (foundRows.Length == 1)
                     {
                         strSql = SetCustSearchSql(foundRows[0]["code"].ToString());
                         bResult = true;
                     }
-                    else sLog = "2단계 실패: 입금자명(" + strNmae + ")과 입금액(" + dSave.ToString() + ")이 모두 일치하는 거래처가 " + foundRows.Length.ToString() + "건으로 특정할 수 없습니다.";
+                    else sLog = "2단계 실패: 입금자명(" + strName + ")과 입금액(" + dSave.ToString() + ")이 모두 일치하는 거래처가 " + foundRows.Length.ToString() + "건으로 특정할 수 없습니다.";
                 }
             }
             else
@@ -884,7 +884,7 @@ namespace TorlaTra
 
             //현미수금이 입금액보다 많고, 1000원 미만일때만 할인금액으로 처리해준다.
             double dDc = 0;
-            if (m_bOnlyGugunYn == true)
+            if (m_bOnlyGubunYn == true)
             {
                 double dbSave = Convert.ToDouble(_dMainRow["save"]);
                 double dbSale = Convert.ToDouble(_dMainRow["curn_baln_sale"]);
@@ -939,7 +939,7 @@ namespace TorlaTra
             /* 입금등록 */
             if (tbl.InsertRow_Biz(drRow, true, TableBase.BizMode.SALE, true) == false)
             {
-                if (m_bOnlyGugunYn == false)
+                if (m_bOnlyGubunYn == false)
                 {
                     Console.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " 입금실패, CMS계좌[" + _dMainRow["cmscode"].ToString().Replace("-", "") + "]");
                 }
@@ -1068,9 +1068,9 @@ namespace TorlaTra
                 sEDate = _eDate;
             }
 
-            for (int i = 0; i < m_dtBack.Rows.Count; i++)
+            for (int i = 0; i < m_dtBankbook.Rows.Count; i++)
             {
-                DataRow dr = m_dtBack.Rows[i];
+                DataRow dr = m_dtBankbook.Rows[i];
                 sBknames = sBknames + "'" + dr["bkname"] + "',";
                 sNumber = sNumber + "'" + dr["number"] + "',";
             }
@@ -1132,7 +1132,7 @@ namespace TorlaTra
         static bool CmsCollect(DataRow _nRow)
         {
 
-            m_dtBack = null;
+            m_dtBankbook = null;
             string sSql = string.Empty;
 
             sSql = sSql + "SELECT a.code, a.name, a.number, convert(decode(pwd,'YOUR_DECODE_KEY') using utf8) as pwd, bid, convert(decode(bpwd,'YOUR_DECODE_KEY') using utf8) AS bpwd";
@@ -1143,7 +1143,7 @@ namespace TorlaTra
             sSql = sSql + " WHERE a.buse = 1";
             sSql = sSql + " AND a.ocode = " + _nRow["ocode"];
             sSql = sSql + " AND a.autoyn = 0";
-            if (m_bOnlyGugunYn == false)
+            if (m_bOnlyGubunYn == false)
             {
                 sSql = sSql + " AND a.bkname = '기업은행'";
             }
@@ -1151,7 +1151,7 @@ namespace TorlaTra
 
             try
             {
-                m_dtBack = GVar.Db.GetDataTable(sSql, true, true);
+                m_dtBankbook = GVar.Db.GetDataTable(sSql, true, true);
             }
             catch (System.Exception e)
             {
@@ -1159,10 +1159,10 @@ namespace TorlaTra
                 return false;
             }
 
-            if (m_dtBack == null)
+            if (m_dtBankbook == null)
                 return false;
 
-            if (m_dtBack.Rows.Count == 0)
+            if (m_dtBankbook.Rows.Count == 0)
                 return false;
 
 
