@@ -93,7 +93,7 @@ namespace TorlaTra
 			}
 		}
 
-		public void LogFileExits()
+		public void LogFileExists()
 		{
 			if (!System.IO.File.Exists(filepath))
 			{

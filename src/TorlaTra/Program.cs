@@ -13,7 +13,7 @@ namespace TorlaTra
             G_USERID = ConfigurationManager.AppSettings["UserID"];
 
             GVar.logGlobal = new LogFile();
-            GVar.logGlobal.LogFileExits();
+            GVar.logGlobal.LogFileExists();
             GVar.Db = new Database(ConfigurationManager.ConnectionStrings["TorlaTra"].ConnectionString);
 
             CmsAutoMain.CmsAutoStart();

@@ -232,24 +232,24 @@ namespace TorlaTra
 		private bool UpdateTable_Customers_Point(System.Data.DataRow _dtRow , TableBase.SaveMode _SaveMode)
 		{
 			string _sql = string.Empty;
+			double _savepoint = 0.0;
+			double _usedpoint = 0.0;
 			double _oldpoint = 0.0;
-			double _Saveng_point = 0.0;
-			double _Saveng_BACKpoint = 0.0;
 
-			double _x_usepoint = double.Parse(_dtRow["usepoint"].ToString());
-			_oldpoint = double.Parse(_dtRow["savepoint"].ToString());
+			double _usepoint = double.Parse(_dtRow["usepoint"].ToString());
+			_savepoint = double.Parse(_dtRow["savepoint"].ToString());
 
 			if (_SaveMode == TableBase.SaveMode.EDIT)
-				_Saveng_BACKpoint = m_dOldPoint_Save;
+				_oldpoint = m_dOldPoint_Save;
 
 
 
-			_Saveng_point = (_x_usepoint - _oldpoint) - _Saveng_BACKpoint;
+			_usedpoint = (_usepoint - _savepoint) - _oldpoint;
 
 			StringBuilder sb = new StringBuilder();
 			_sql = string.Empty;
 			_sql = "UPDATE customer SET ";
-			_sql += " curnpoint = curnpoint + " + (-_Saveng_point).ToString();
+			_sql += " curnpoint = curnpoint + " + (-_usedpoint).ToString();
 			_sql += ", ";
 			m_db.UpdateAppendA(sb, "lastmodify", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
 			sb.AppendFormat(" WHERE {0} = '{1}'", "code", EscapeSqlValue(_dtRow["ccode"]));
