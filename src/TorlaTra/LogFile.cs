@@ -34,7 +34,7 @@ namespace TorlaTra
 			{
 				System.IO.File.AppendAllText(filepath, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + msg + Environment.NewLine);
 			}
-			catch (Exception e)
+			catch (Exception)
 			{
 				
 			}
@@ -77,7 +77,7 @@ namespace TorlaTra
 			{
 				System.IO.File.AppendAllText(exceptionfilepath, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + msg + Environment.NewLine + exMessage + Environment.NewLine);
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 			}
 		}
@@ -88,7 +88,7 @@ namespace TorlaTra
 			{
 				System.IO.File.AppendAllText(succpath, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + msg + Environment.NewLine);
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 			}
 		}

@@ -55,7 +55,7 @@ namespace J3Main.Modules
 					resp.Close();
                         
 				}
-				catch (System.Exception ex)
+				catch (System.Exception)
 				{
                     if (allow_retry)
                     {
